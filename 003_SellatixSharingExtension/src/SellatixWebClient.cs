@@ -34,37 +34,37 @@ namespace Sellatix.SharingExtension
        public void Send(String message) {
 		if (message.Contains("authorizationToken") == true)
 			{
-				Logger.Logger.Info("SellatixWebClient", "Send authorization token to SELLATIXWeb"); //Don't log authorization token in logs
+				Logger.Info("SellatixWebClient", "Send authorization token to SELLATIXWeb"); //Don't log authorization token in logs
 			}
 			else{
-				Logger.Logger.Info("SellatixWebClient", "Send to SELLATIXWeb : "+ message);
+				Logger.Info("SellatixWebClient", "Send to SELLATIXWeb : "+ message);
 			}
             _webSocketConnection.Send (message);
         }
 
         public void SendSharingOngoingState (Boolean isSharingOngoing) {
-            Logger.Logger.Info("SellatixWebClient", "Send to SELLATIXWeb sharing ongoing : " + isSharingOngoing);
+            Logger.Info("SellatixWebClient", "Send to SELLATIXWeb sharing ongoing : " + isSharingOngoing);
             SendJsonMessage("isCurrentlySharing", isSharingOngoing.ToString());
         }
 
         public void SendSharingForbiddenState(Boolean isSharingForbidden) {
-            Logger.Logger.Info("SellatixWebClient", "Send to SELLATIXWeb sharing ongoing : " + isSharingForbidden);
+            Logger.Info("SellatixWebClient", "Send to SELLATIXWeb sharing ongoing : " + isSharingForbidden);
             SendJsonMessage("isSharingForbidden", isSharingForbidden.ToString());
         }
 
         public void CloseConnection() {
-            Logger.Logger.Info("SellatixWebClient", "Close connection");
+            Logger.Info("SellatixWebClient", "Close connection");
             _webSocketConnection.Close(); 
         }
 
         public void GenerateAuthorizationToken() {
-            Logger.Logger.Info("SellatixWebClient", "GenerateAuthorizationToken");
+            Logger.Info("SellatixWebClient", "GenerateAuthorizationToken");
             Guid guid = Guid.NewGuid();
             _authorizationToken = guid.ToString();
         }
 
         public void SendAuthorizationToken() {
-            Logger.Logger.Info("SellatixWebClient", "SendAuthorizationToken");
+            Logger.Info("SellatixWebClient", "SendAuthorizationToken");
             if (_authorizationToken != null)
             {
                 SendJsonMessage("authorizationToken", _authorizationToken);
@@ -85,7 +85,7 @@ namespace Sellatix.SharingExtension
         public Boolean IsAuthorisationTokenValid(String authorisationToken) {
             if (!String.IsNullOrEmpty(authorisationToken) && (_authorizationToken == authorisationToken))
             {
-                Logger.Logger.Info("SellatixWebClient", "Valid authorization token");
+                Logger.Info("SellatixWebClient", "Valid authorization token");
                 return true;
             }
             return false;

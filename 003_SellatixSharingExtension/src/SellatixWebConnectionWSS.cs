@@ -1,5 +1,4 @@
 using Fleck;
-using Logger;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -39,7 +38,7 @@ namespace Sellatix.SharingExtension
         public SellatixWebConnectionWSS()
         {
       
-			Logger.Logger.Debug ("SellatixWebConnection", "Instanciation");
+			Logger.Debug ("SellatixWebConnection", "Instanciation");
 
             FleckLog.Level = LogLevel.Debug;
             _otcwebClientList = new List<SellatixWebClient>();
@@ -51,51 +50,51 @@ namespace Sellatix.SharingExtension
                 switch (level)
                 {
                     case LogLevel.Debug:
-                        Logger.Logger.Debug("SellatixWebConnection - Fleck", message);
+                        Logger.Debug("SellatixWebConnection - Fleck", message);
                         if (ex != null)
                         {
-                            Logger.Logger.Debug("SellatixWebConnection - Fleck", "Message: " + ex.Message);
-                            Logger.Logger.Debug("SellatixWebConnection - Fleck", "HelpLink: " + ex.HelpLink);
-                            Logger.Logger.Debug("SellatixWebConnection - Fleck", "Source: " + ex.Source);    
-                            Logger.Logger.Debug("SellatixWebConnection - Fleck", "StackTrace: " + ex.StackTrace);
-                            Logger.Logger.Debug("SellatixWebConnection - Fleck", "TargetSite: " + ex.TargetSite);
-                            Logger.Logger.Debug("SellatixWebConnection - Fleck", "ToString: " + ex.ToString());
+                            Logger.Debug("SellatixWebConnection - Fleck", "Message: " + ex.Message);
+                            Logger.Debug("SellatixWebConnection - Fleck", "HelpLink: " + ex.HelpLink);
+                            Logger.Debug("SellatixWebConnection - Fleck", "Source: " + ex.Source);    
+                            Logger.Debug("SellatixWebConnection - Fleck", "StackTrace: " + ex.StackTrace);
+                            Logger.Debug("SellatixWebConnection - Fleck", "TargetSite: " + ex.TargetSite);
+                            Logger.Debug("SellatixWebConnection - Fleck", "ToString: " + ex.ToString());
                         }
                         break;
                     case LogLevel.Error:
-                        Logger.Logger.Error("SellatixWebConnection - Fleck", message);
+                        Logger.Error("SellatixWebConnection - Fleck", message);
                         if (ex != null)
                         {
-                            Logger.Logger.Error("SellatixWebConnection - Fleck", "Message: " + ex.Message);
-                            Logger.Logger.Error("SellatixWebConnection - Fleck", "HelpLink: " + ex.HelpLink);
-                            Logger.Logger.Error("SellatixWebConnection - Fleck", "Source: " + ex.Source);
-                            Logger.Logger.Error("SellatixWebConnection - Fleck", "StackTrace: " + ex.StackTrace);
-                            Logger.Logger.Error("SellatixWebConnection - Fleck", "TargetSite: " + ex.TargetSite);
-                            Logger.Logger.Error("SellatixWebConnection - Fleck", "ToString: " + ex.ToString());
+                            Logger.Error("SellatixWebConnection - Fleck", "Message: " + ex.Message);
+                            Logger.Error("SellatixWebConnection - Fleck", "HelpLink: " + ex.HelpLink);
+                            Logger.Error("SellatixWebConnection - Fleck", "Source: " + ex.Source);
+                            Logger.Error("SellatixWebConnection - Fleck", "StackTrace: " + ex.StackTrace);
+                            Logger.Error("SellatixWebConnection - Fleck", "TargetSite: " + ex.TargetSite);
+                            Logger.Error("SellatixWebConnection - Fleck", "ToString: " + ex.ToString());
                         }
                         break;
                     case LogLevel.Warn:
-                        Logger.Logger.Warn("SellatixWebConnection - Fleck", message);
+                        Logger.Warn("SellatixWebConnection - Fleck", message);
                         if (ex != null)
                         {
-                            Logger.Logger.Warn("SellatixWebConnection - Fleck", "Message: " + ex.Message);
-                            Logger.Logger.Warn("SellatixWebConnection - Fleck", "HelpLink: " + ex.HelpLink);
-                            Logger.Logger.Warn("SellatixWebConnection - Fleck", "Source: " + ex.Source);
-                            Logger.Logger.Warn("SellatixWebConnection - Fleck", "StackTrace: " + ex.StackTrace);
-                            Logger.Logger.Warn("SellatixWebConnection - Fleck", "TargetSite: " + ex.TargetSite);
-                            Logger.Logger.Warn("SellatixWebConnection - Fleck", "ToString: " + ex.ToString());
+                            Logger.Warn("SellatixWebConnection - Fleck", "Message: " + ex.Message);
+                            Logger.Warn("SellatixWebConnection - Fleck", "HelpLink: " + ex.HelpLink);
+                            Logger.Warn("SellatixWebConnection - Fleck", "Source: " + ex.Source);
+                            Logger.Warn("SellatixWebConnection - Fleck", "StackTrace: " + ex.StackTrace);
+                            Logger.Warn("SellatixWebConnection - Fleck", "TargetSite: " + ex.TargetSite);
+                            Logger.Warn("SellatixWebConnection - Fleck", "ToString: " + ex.ToString());
                         }
                         break;
                     default:
-                        Logger.Logger.Info("SellatixWebConnection - Fleck", message);
+                        Logger.Info("SellatixWebConnection - Fleck", message);
                         if (ex != null)
                         {
-                            Logger.Logger.Info("SellatixWebConnection - Fleck", "Message: " + ex.Message);
-                            Logger.Logger.Info("SellatixWebConnection - Fleck", "HelpLink: " + ex.HelpLink);
-                            Logger.Logger.Info("SellatixWebConnection - Fleck", "Source: " + ex.Source);
-                            Logger.Logger.Info("SellatixWebConnection - Fleck", "StackTrace: " + ex.StackTrace);
-                            Logger.Logger.Info("SellatixWebConnection - Fleck", "TargetSite: " + ex.TargetSite);
-                            Logger.Logger.Info("SellatixWebConnection - Fleck", "ToString: " + ex.ToString());
+                            Logger.Info("SellatixWebConnection - Fleck", "Message: " + ex.Message);
+                            Logger.Info("SellatixWebConnection - Fleck", "HelpLink: " + ex.HelpLink);
+                            Logger.Info("SellatixWebConnection - Fleck", "Source: " + ex.Source);
+                            Logger.Info("SellatixWebConnection - Fleck", "StackTrace: " + ex.StackTrace);
+                            Logger.Info("SellatixWebConnection - Fleck", "TargetSite: " + ex.TargetSite);
+                            Logger.Info("SellatixWebConnection - Fleck", "ToString: " + ex.ToString());
                         }
                         break;
 
@@ -107,7 +106,7 @@ namespace Sellatix.SharingExtension
         public Boolean StartWaitingForConnections()
         {
 
-			Logger.Logger.Info ("SellatixWebConnection", "Start waiting for WebSocket connections of SELLATIXWeb client" );
+			Logger.Info ("SellatixWebConnection", "Start waiting for WebSocket connections of SELLATIXWeb client" );
 
 
 			int currentPortToConnect = RANGE_PORT_TO_CONNECT[0];
@@ -117,18 +116,19 @@ namespace Sellatix.SharingExtension
 				currentPortToConnect++;
 				if (currentPortToConnect > lastPortToConnect)
 				{
-					Logger.Logger.Error ("SellatixWebConnection", "ERROR when trying to start the webSocketConnection server : No ports available");
+					Logger.Error ("SellatixWebConnection", "ERROR when trying to start the webSocketConnection server : No ports available");
 					return false;
 				}
 			}
-			Logger.Logger.Info ("SellatixWebConnection", "Websocket server started, listening on port " + currentPortToConnect);
+			Logger.Info ("SellatixWebConnection", "Websocket server started, listening on port " + currentPortToConnect);
             return true; 
         }
 
         public void CloseAllConnections()
         {
-            Logger.Logger.Info("SellatixWebConnection", "Close all connections to SELLATIXWeb clients");
-            foreach ( SellatixWebClient otcwebClient in _otcwebClientList)
+            Logger.Info("SellatixWebConnection", "Close all connections to SELLATIXWeb clients");
+            // A copy: each client that closes is removed from the list on its own thread.
+            foreach ( SellatixWebClient otcwebClient in new List<SellatixWebClient>(_otcwebClientList))
             {
                 otcwebClient.CloseConnection();
             }
@@ -141,13 +141,13 @@ namespace Sellatix.SharingExtension
         }
 
         public void SetSharingStarted(SellatixWebClient otcwebClient) {
-            Logger.Logger.Info("SellatixWebConnection", "Set sharing STARTED");
+            Logger.Info("SellatixWebConnection", "Set sharing STARTED");
             _sharingOtcwebClient = otcwebClient;
             SendSharingOngoingStateToAllOtcwebClientConnectedExceptCurrentClient(true);
         }
 
         public void SetSharingStopped() {
-            Logger.Logger.Info("SellatixWebConnection", "Set sharing STOPPED");
+            Logger.Info("SellatixWebConnection", "Set sharing STOPPED");
             SendSharingOngoingStateToAllOtcwebClientConnectedExceptCurrentClient(false);
             _sharingOtcwebClient = null;
         }
@@ -163,7 +163,7 @@ namespace Sellatix.SharingExtension
 
         public void SendMessageToAllOtcwebClientConnected(string message)
         {
-            Logger.Logger.Info("SellatixWebConnection", "Send to all SELLATIXWeb client :" +message);
+            Logger.Info("SellatixWebConnection", "Send to all SELLATIXWeb client :" +message);
             for (int i = 0; i < _otcwebClientList.Count;i++)
             {
                 _otcwebClientList[i].Send(message);
@@ -171,7 +171,7 @@ namespace Sellatix.SharingExtension
         }
 
         public void SendToOtcwebClientConnectedThatIsCurrentlySharing(string message) {
-            Logger.Logger.Info("SellatixWebConnection", "Send to single SELLATIXWeb client :" + message);
+            Logger.Info("SellatixWebConnection", "Send to single SELLATIXWeb client :" + message);
             if ( _sharingOtcwebClient != null)
             {
                 _sharingOtcwebClient.Send(message);
@@ -229,7 +229,7 @@ namespace Sellatix.SharingExtension
 
         private void SendSharingOngoingStateToAllOtcwebClientConnectedExceptCurrentClient( Boolean isSharingOngoing)
         {
-            Logger.Logger.Info("SellatixWebConnection", "Send sharing ongoing state to all SELLATIXWeb clients except current client :" + isSharingOngoing);
+            Logger.Info("SellatixWebConnection", "Send sharing ongoing state to all SELLATIXWeb clients except current client :" + isSharingOngoing);
             foreach (SellatixWebClient otcwebClient in _otcwebClientList)
             {
                 if (otcwebClient != _sharingOtcwebClient)
@@ -240,7 +240,7 @@ namespace Sellatix.SharingExtension
         }
 
         public void SendSharingForbiddenStateToAllOtcwebClientConnected (Boolean isSharingForbidden) {
-            Logger.Logger.Info("SellatixWebConnection", "Send sharing ongoing state to all SELLATIXWeb clients except current client :" + isSharingForbidden);
+            Logger.Info("SellatixWebConnection", "Send sharing ongoing state to all SELLATIXWeb clients except current client :" + isSharingForbidden);
             foreach (SellatixWebClient otcwebClient in _otcwebClientList)
             {
                     otcwebClient.SendSharingForbiddenState(isSharingForbidden);
@@ -254,13 +254,13 @@ namespace Sellatix.SharingExtension
 
         private bool TryStartWebSocketServer(int currentPortToConnect)
         {
-            Logger.Logger.Debug("SellatixWebConnection", "Try listening on port " + currentPortToConnect);
+            Logger.Debug("SellatixWebConnection", "Try listening on port " + currentPortToConnect);
 
 			try
             {
                 _webSocketServer = CreateWebSocketServer(currentPortToConnect);
 				if (_webSocketServer == null){
-					Logger.Logger.Error ("SellatixWebConnection", "Can't start WSS server");
+					Logger.Error ("SellatixWebConnection", "Can't start WSS server");
                     return false;
                 }
                 else
@@ -271,7 +271,7 @@ namespace Sellatix.SharingExtension
             }
             catch (SocketException socket_ex)
             {
-                Logger.Logger.Error("SellatixWebConnection", "Exception on WebSocket creation", socket_ex);
+                Logger.Error("SellatixWebConnection", "Exception on WebSocket creation", socket_ex);
                 return false;
              }
 
@@ -287,18 +287,18 @@ namespace Sellatix.SharingExtension
             try
             {
                 FileSecurity fs = File.GetAccessControl(certificatefile, AccessControlSections.Access);
-                Logger.Logger.Info("SellatixWebConnection", "PFX certificate file may be read");
+                Logger.Info("SellatixWebConnection", "PFX certificate file may be read");
             }
             catch (Exception ex)
             {
-                Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "Exception in trying to access wss-signed.pfx");
+                Logger.Error("SellatixWebConnection - CreateWebSocketServer", "Exception in trying to access wss-signed.pfx");
                 if (ex != null)
                 {
-                    Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "Message: " + ex.Message);
-                    Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "HelpLink: " + ex.HelpLink);
-                    Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "Source: " + ex.Source);
-                    Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "StackTrace: " + ex.StackTrace);
-                    Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "TargetSite: " + ex.TargetSite);
+                    Logger.Error("SellatixWebConnection - CreateWebSocketServer", "Message: " + ex.Message);
+                    Logger.Error("SellatixWebConnection - CreateWebSocketServer", "HelpLink: " + ex.HelpLink);
+                    Logger.Error("SellatixWebConnection - CreateWebSocketServer", "Source: " + ex.Source);
+                    Logger.Error("SellatixWebConnection - CreateWebSocketServer", "StackTrace: " + ex.StackTrace);
+                    Logger.Error("SellatixWebConnection - CreateWebSocketServer", "TargetSite: " + ex.TargetSite);
                 }
                 return null;
             }
@@ -310,21 +310,21 @@ namespace Sellatix.SharingExtension
             }
             catch (System.Security.Cryptography.CryptographicException c_ex)
             {
-                Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "CryptographicException with wss-signed.pfx");
+                Logger.Error("SellatixWebConnection - CreateWebSocketServer", "CryptographicException with wss-signed.pfx");
                 if (c_ex != null)
                 {
-                    Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "Message: " + c_ex.Message);
-                    Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "HelpLink: " + c_ex.HelpLink);
-                    Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "Source: " + c_ex.Source);
-                    Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "StackTrace: " + c_ex.StackTrace);
-                    Logger.Logger.Error("SellatixWebConnection - CreateWebSocketServer", "TargetSite: " + c_ex.TargetSite);
+                    Logger.Error("SellatixWebConnection - CreateWebSocketServer", "Message: " + c_ex.Message);
+                    Logger.Error("SellatixWebConnection - CreateWebSocketServer", "HelpLink: " + c_ex.HelpLink);
+                    Logger.Error("SellatixWebConnection - CreateWebSocketServer", "Source: " + c_ex.Source);
+                    Logger.Error("SellatixWebConnection - CreateWebSocketServer", "StackTrace: " + c_ex.StackTrace);
+                    Logger.Error("SellatixWebConnection - CreateWebSocketServer", "TargetSite: " + c_ex.TargetSite);
                 }
                 return null;
             }
 
             webSocketServer.SupportedSubProtocols = new[] { "otcweb" };
 
-            Logger.Logger.Info ("SellatixWebConnection", "Is server secured :" + webSocketServer.IsSecure);
+            Logger.Info ("SellatixWebConnection", "Is server secured :" + webSocketServer.IsSecure);
 
             return webSocketServer;
         }
@@ -332,20 +332,20 @@ namespace Sellatix.SharingExtension
         private void StartWebSocketServer()
         {
 
-            Logger.Logger.Debug("SellatixWebConnection", "Start webSocketConnection server");
+            Logger.Debug("SellatixWebConnection", "Start webSocketConnection server");
 
             _webSocketServer.Start(socket =>
             {
                 SellatixWebClient otcwebClient = new SellatixWebClient(socket);
                 socket.OnOpen = () =>
                 {
-                    Logger.Logger.Info("SellatixWebClient", "Open!");
+                    Logger.Info("SellatixWebClient", "Open!");
                     AddConnectedOtcwebClient(otcwebClient);
                     NotifyConnectedEvent(otcwebClient);
                 };
                 socket.OnClose = () =>
                 {
-                    Logger.Logger.Info("SellatixWebClient", "Close!");
+                    Logger.Info("SellatixWebClient", "Close!");
                     NotifyDisconnectedEvent(otcwebClient);
                     otcwebClient.Reset();
                };
@@ -355,7 +355,7 @@ namespace Sellatix.SharingExtension
                 };
                 socket.OnError = error =>
                 {
-                    Logger.Logger.Error("SellatixWebClient", "socket ERROR", error);
+                    Logger.Error("SellatixWebClient", "socket ERROR", error);
                     otcwebClient.Reset();
                     NotifyDisconnectedEvent(otcwebClient);
                 };
@@ -367,11 +367,11 @@ namespace Sellatix.SharingExtension
         {
             if (message != null && message.Contains("authorizationToken"))
             {
-                Logger.Logger.Info("SellatixWebClient", "Received authorization token from SELLATIXWeb");
+                Logger.Info("SellatixWebClient", "Received authorization token from SELLATIXWeb");
             }
             else
             {
-                Logger.Logger.Info("SellatixWebClient", "Received from SELLATIXWeb :" + message);
+                Logger.Info("SellatixWebClient", "Received from SELLATIXWeb :" + message);
             }
             JObject json = JObject.Parse(message);
 
@@ -416,19 +416,19 @@ namespace Sellatix.SharingExtension
 
         private void AddConnectedOtcwebClient(SellatixWebClient otcwebClient)
         {
-            Logger.Logger.Debug("SellatixWebConnection", "Add connected client");
+            Logger.Debug("SellatixWebConnection", "Add connected client");
             _otcwebClientList.Add(otcwebClient);
         }
 
         public void RemoveDisconnectedOtcwebClient(SellatixWebClient disconnectedClient)
         {
-            Logger.Logger.Debug("SellatixWebConnection", "Remove disconnected client");
+            Logger.Debug("SellatixWebConnection", "Remove disconnected client");
             _otcwebClientList.Remove(disconnectedClient);
         }
 
         public Boolean HasSharingOngoing()
         {
-            Logger.Logger.Debug("SellatixWebConnection", "Has sharing ongoing : " + (_sharingOtcwebClient != null) );
+            Logger.Debug("SellatixWebConnection", "Has sharing ongoing : " + (_sharingOtcwebClient != null) );
             return _sharingOtcwebClient != null;
         }
 
@@ -437,13 +437,13 @@ namespace Sellatix.SharingExtension
          **********************************************************************************/
 
         internal void NotifyConnectedEvent(SellatixWebClient connectedOtcwebClient) {
-            Logger.Logger.Info("SellatixWebConnection", "NOTIFY Connected");
+            Logger.Info("SellatixWebConnection", "NOTIFY Connected");
             if (ClientConnectedEvent != null) {
                 ClientConnectedEvent(connectedOtcwebClient);
             }
         }
         internal void NotifyStopSharingEvent() {
-            Logger.Logger.Info("SellatixWebConnection", "NOTIFY Stop");
+            Logger.Info("SellatixWebConnection", "NOTIFY Stop");
             if (StopSharingRequestEvent != null)
             {
                 StopSharingRequestEvent();
@@ -451,7 +451,7 @@ namespace Sellatix.SharingExtension
         }
         internal void NotifyPauseSharingEvent()
         {
-            Logger.Logger.Info("SellatixWebConnection", "NOTIFY Pause");
+            Logger.Info("SellatixWebConnection", "NOTIFY Pause");
             if (PauseSharingRequestEvent != null)
             {
                 PauseSharingRequestEvent();
@@ -460,7 +460,7 @@ namespace Sellatix.SharingExtension
 
         internal void NotifyStartSharingEvent(SellatixWebClient otcwebClient, JObject json)
         {
-            Logger.Logger.Info("SellatixWebConnection", "NOTIFY Start sharing");
+            Logger.Info("SellatixWebConnection", "NOTIFY Start sharing");
             if(StartSharingRequestEvent!=null) {
                 string mediaUrl = (string)json.Value<string>("mediaUrl");
                 string desktopId = (string)json.Value<string>("desktopId");
@@ -472,7 +472,7 @@ namespace Sellatix.SharingExtension
         }
         internal void NotifyGetMonitorEvent()
         {
-			Logger.Logger.Info ("SellatixWebConnection", "NOTIFY Get monitor");
+			Logger.Info ("SellatixWebConnection", "NOTIFY Get monitor");
             if (GetMonitorsRequestEvent!=null){
                 GetMonitorsRequestEvent();
            }
@@ -480,7 +480,7 @@ namespace Sellatix.SharingExtension
 
         internal void NotifyAskDesktopSharingAuthorizationEvent(SellatixWebClient otcwebClient, JObject json)
         {
-            Logger.Logger.Info("SellatixWebConnection", "NOTIFY Ask Desktop Sharing Authorization");
+            Logger.Info("SellatixWebConnection", "NOTIFY Ask Desktop Sharing Authorization");
              if (AskDesktopSharingAuthorizationRequestEvent != null)
             {
                 string desktopId = (string)json.Value<string>("desktopId");
@@ -492,7 +492,7 @@ namespace Sellatix.SharingExtension
 
         internal void NotifyDisconnectedEvent(SellatixWebClient disconnectedClient)
         {
-            Logger.Logger.Info("SellatixWebConnection", "NOTIFY Disconnected");
+            Logger.Info("SellatixWebConnection", "NOTIFY Disconnected");
             if (ClientDisconnectedEvent != null)
             {
                 ClientDisconnectedEvent(disconnectedClient);

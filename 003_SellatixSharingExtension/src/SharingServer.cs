@@ -185,8 +185,10 @@ namespace Sellatix.SharingExtension
         {
             if (_pipeServer != null)
             {
-                _pipeServer.Dispose();
+                // Cleared first: disposing completes the pending wait, whose callback then sees the shutdown.
+                NamedPipeServerStream pipeServer = _pipeServer;
                 _pipeServer = null;
+                pipeServer.Dispose();
             }
         }
 
