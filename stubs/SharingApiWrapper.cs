@@ -11,12 +11,13 @@ namespace SharingApiWrapper
     {
         public string getMonitors()
         {
+            Screen[] screens = Screen.AllScreens;
             JArray monitors = new JArray();
-            for (int i = 0; i < Screen.AllScreens.Length; i++)
+            for (int i = 0; i < screens.Length; i++)
             {
                 JObject monitor = new JObject();
                 monitor["id"] = (i + 1).ToString();
-                monitor["name"] = Screen.AllScreens[i].DeviceName;
+                monitor["name"] = screens[i].DeviceName;
                 monitors.Add(monitor);
             }
             JObject result = new JObject();
