@@ -2,6 +2,7 @@ using Newtonsoft.Json.Linq;
 using ProcessRunner;
 using System;
 using System.Collections.Generic;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -112,6 +113,9 @@ namespace Sellatix.SharingExtension.Tests
             using (WebApp first = Start())
             using (WebApp second = Connect())
             {
+                // A runner that ends before it writes its result leaves the pipe listening.
+                using (NamedPipeClientStream runner = new NamedPipeClientStream(".", "sharingPipe", PipeDirection.Out))
+                    runner.Connect(3000);
                 first.Send(new { method = "getMonitors" });
                 Assert.NotNull(first.Receive(MONITORS));
                 Assert.NotNull(second.Receive(MONITORS));
@@ -213,6 +217,14 @@ namespace Sellatix.SharingExtension.Tests
                     Assert.True(console.WaitFor("SharingApiWrapper: monitor 1 highlighted"));
                 }
                 Assert.NotNull(other.Receive(MONITORS));
+                Assert.NotNull(other.Receive(NOT_SHARING));
+
+                using (WebApp asking = Connect())
+                {
+                    Ask(asking);
+                    Assert.NotNull(other.Receive(SHARING));
+                    Desktop.Run("timeout", "20 xdotool search --sync --name \"" + POPUP + "\"");
+                }
                 Assert.NotNull(other.Receive(NOT_SHARING));
             }
         }

@@ -52,6 +52,7 @@ namespace SharingRunner
                 catch (Exception e)
                 {
                     Console.WriteLine("error:" + e.Message);
+                    Logger.Error(LOGTAG, "ERROR Exception on pipe write", e);
                     return;
                 }
             }

@@ -272,6 +272,11 @@ namespace Sellatix.SharingExtension
             catch (SocketException socket_ex)
             {
                 Logger.Error("SellatixWebConnection", "Exception on WebSocket creation", socket_ex);
+                if (_webSocketServer != null)
+                {
+                    _webSocketServer.Dispose();
+                    _webSocketServer = null;
+                }
                 return false;
              }
 

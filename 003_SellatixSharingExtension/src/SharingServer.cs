@@ -16,6 +16,7 @@ namespace Sellatix.SharingExtension
     {
         private ISellatixWebConnection _sellatixWebConnection;
         private NamedPipeServerStream _pipeServer;
+        private readonly object _pipeServerLock = new object();
         private SharingState _sharingState;
         private ProcessRunner.ProcessRunner _processRunner;
 
@@ -118,25 +119,38 @@ namespace Sellatix.SharingExtension
 
         private void ReceiveDataFromNamedPipe(IAsyncResult result)
         {
-            if (_pipeServer == null)
+            NamedPipeServerStream pipeServer = _pipeServer;
+            if (pipeServer == null)
                 return; // this is the server shutdown, no need to do anything.
 
             StringBuilder receivedData = new StringBuilder();
 
-            _pipeServer.EndWaitForConnection(result);
+            try
+            {
+                pipeServer.EndWaitForConnection(result);
 
-            StreamReader sRead = new StreamReader(_pipeServer);
-            string readLine;
-            while ((readLine = sRead.ReadLine()) != null)
-                receivedData.Append(readLine);
+                StreamReader sRead = new StreamReader(pipeServer);
+                string readLine;
+                while ((readLine = sRead.ReadLine()) != null)
+                    receivedData.Append(readLine);
 
-            // Send received data to the broadcasted OTCWEB
-            string receivedDataStr = receivedData.ToString();
-            Logger.Info(nameof(SharingServer), "Received from sharing runner process : " + receivedDataStr);
-            TransmitDataToOtcwebClients(receivedDataStr);
+                // Send received data to the broadcasted OTCWEB
+                string receivedDataStr = receivedData.ToString();
+                Logger.Info(nameof(SharingServer), "Received from sharing runner process : " + receivedDataStr);
+                TransmitDataToOtcwebClients(receivedDataStr);
+            }
+            catch (Exception e)
+            {
+                Logger.Error(nameof(SharingServer), "ReceiveDataFromNamedPipe ERROR", e);
+            }
 
-            _pipeServer.Dispose();
-            InitNamedPipeServer();
+            pipeServer.Dispose();
+            lock (_pipeServerLock)
+            {
+                // No new pipe once the server was shut down meanwhile.
+                if (_pipeServer == pipeServer)
+                    InitNamedPipeServer();
+            }
         }
 
         private void TransmitDataToOtcwebClients(string dataStr)
@@ -183,12 +197,15 @@ namespace Sellatix.SharingExtension
 
         private void DisposeNamedPipeServer()
         {
-            if (_pipeServer != null)
+            lock (_pipeServerLock)
             {
-                // Cleared first: disposing completes the pending wait, whose callback then sees the shutdown.
-                NamedPipeServerStream pipeServer = _pipeServer;
-                _pipeServer = null;
-                pipeServer.Dispose();
+                if (_pipeServer != null)
+                {
+                    // Cleared first: disposing completes the pending wait, whose callback then sees the shutdown.
+                    NamedPipeServerStream pipeServer = _pipeServer;
+                    _pipeServer = null;
+                    pipeServer.Dispose();
+                }
             }
         }
 
@@ -332,6 +349,7 @@ namespace Sellatix.SharingExtension
         private void OnSharingAuthorizationProcessExited(object sender, EventArgs e)
         {
             _ongoingSharingAuthorizationProcess.Exited -= new EventHandler(OnSharingAuthorizationProcessExited);
+            _ongoingSharingAuthorizationProcess.Dispose();
             _ongoingSharingAuthorizationProcess = null;
             _sellatixWebConnection.SetSharingStopped();
         }
@@ -341,6 +359,7 @@ namespace Sellatix.SharingExtension
             if (_ongoingSharingProcess != null)
             {
                 _ongoingSharingProcess.Exited -= new EventHandler(OnSharingProcessExited);
+                _ongoingSharingProcess.Dispose();
                 _ongoingSharingProcess = null;
             }
             _sharingState.SetSharingStateStopped();
@@ -379,16 +398,21 @@ namespace Sellatix.SharingExtension
 
         private void ForceCancelAuthorizationSharingProcessAndWaitForExit()
         {
+            if (_ongoingSharingAuthorizationProcess == null)
+                return;
             try
             {
                 _ongoingSharingAuthorizationProcess.Exited -= new EventHandler(OnSharingAuthorizationProcessExited);
                 _ongoingSharingAuthorizationProcess.Kill();
-                _ongoingSharingAuthorizationProcess = null;
             }
             catch (Exception e)
             {
                 Logger.Error(nameof(SharingServer), "ForceCancelAuthorizationSharingProcessAndWaitForExit killing ERROR", e);
             }
+            _ongoingSharingAuthorizationProcess.Dispose();
+            _ongoingSharingAuthorizationProcess = null;
+            // Its Exited handler, removed above, no longer tells the other web apps.
+            _sellatixWebConnection.SetSharingStopped();
         }
     }
 }
