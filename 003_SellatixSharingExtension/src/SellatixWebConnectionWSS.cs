@@ -127,11 +127,12 @@ namespace Sellatix.SharingExtension
         public void CloseAllConnections()
         {
             Logger.Info("SellatixWebConnection", "Close all connections to SELLATIXWeb clients");
-            // A copy: each client that closes is removed from the list on its own thread.
-            foreach ( SellatixWebClient otcwebClient in new List<SellatixWebClient>(_otcwebClientList))
-            {
-                otcwebClient.CloseConnection();
-            }
+            // Each client that closes is removed from the list on its own thread, once this loop is done.
+            lock (_otcwebClientList)
+                foreach ( SellatixWebClient otcwebClient in _otcwebClientList)
+                {
+                    otcwebClient.CloseConnection();
+                }
 
             if ( _webSocketServer != null)
             {
@@ -164,10 +165,11 @@ namespace Sellatix.SharingExtension
         public void SendMessageToAllOtcwebClientConnected(string message)
         {
             Logger.Info("SellatixWebConnection", "Send to all SELLATIXWeb client :" +message);
-            for (int i = 0; i < _otcwebClientList.Count;i++)
-            {
-                _otcwebClientList[i].Send(message);
-            }
+            lock (_otcwebClientList)
+                for (int i = 0; i < _otcwebClientList.Count;i++)
+                {
+                    _otcwebClientList[i].Send(message);
+                }
         }
 
         public void SendToOtcwebClientConnectedThatIsCurrentlySharing(string message) {
@@ -217,34 +219,37 @@ namespace Sellatix.SharingExtension
 
         private SellatixWebClient FindSellatixWebClientById(String clientId)
         {
-            foreach (SellatixWebClient otcwebClient in _otcwebClientList)
-            {
-                if (otcwebClient.getId() == clientId)
+            lock (_otcwebClientList)
+                foreach (SellatixWebClient otcwebClient in _otcwebClientList)
                 {
-                    return otcwebClient;
+                    if (otcwebClient.getId() == clientId)
+                    {
+                        return otcwebClient;
+                    }
                 }
-            }
             return null;
         }
 
         private void SendSharingOngoingStateToAllOtcwebClientConnectedExceptCurrentClient( Boolean isSharingOngoing)
         {
             Logger.Info("SellatixWebConnection", "Send sharing ongoing state to all SELLATIXWeb clients except current client :" + isSharingOngoing);
-            foreach (SellatixWebClient otcwebClient in _otcwebClientList)
-            {
-                if (otcwebClient != _sharingOtcwebClient)
+            lock (_otcwebClientList)
+                foreach (SellatixWebClient otcwebClient in _otcwebClientList)
                 {
-                    otcwebClient.SendSharingOngoingState(isSharingOngoing);
+                    if (otcwebClient != _sharingOtcwebClient)
+                    {
+                        otcwebClient.SendSharingOngoingState(isSharingOngoing);
+                    }
                 }
-            }
         }
 
         public void SendSharingForbiddenStateToAllOtcwebClientConnected (Boolean isSharingForbidden) {
             Logger.Info("SellatixWebConnection", "Send sharing ongoing state to all SELLATIXWeb clients except current client :" + isSharingForbidden);
-            foreach (SellatixWebClient otcwebClient in _otcwebClientList)
-            {
-                    otcwebClient.SendSharingForbiddenState(isSharingForbidden);
-            }
+            lock (_otcwebClientList)
+                foreach (SellatixWebClient otcwebClient in _otcwebClientList)
+                {
+                        otcwebClient.SendSharingForbiddenState(isSharingForbidden);
+                }
 
         }
 
@@ -422,13 +427,15 @@ namespace Sellatix.SharingExtension
         private void AddConnectedOtcwebClient(SellatixWebClient otcwebClient)
         {
             Logger.Debug("SellatixWebConnection", "Add connected client");
-            _otcwebClientList.Add(otcwebClient);
+            lock (_otcwebClientList)
+                _otcwebClientList.Add(otcwebClient);
         }
 
         public void RemoveDisconnectedOtcwebClient(SellatixWebClient disconnectedClient)
         {
             Logger.Debug("SellatixWebConnection", "Remove disconnected client");
-            _otcwebClientList.Remove(disconnectedClient);
+            lock (_otcwebClientList)
+                _otcwebClientList.Remove(disconnectedClient);
         }
 
         public Boolean HasSharingOngoing()
