@@ -29,7 +29,7 @@ namespace ProcessRunner
             return RunSharingRunner("startDesktopSharing", clientId, language, mediaUrl, desktopId, desktopName);
         }
 
-        public bool IsInMutipleSessionMode()
+        public bool IsInMultipleSessionMode()
         {
             return UserSessions.ActiveSessionCount > 1;
         }

@@ -211,7 +211,7 @@ namespace Sellatix.SharingExtension
 
         public bool isSharingForbidden()
         {
-            return _processRunner.IsInMutipleSessionMode() || _processRunner.IsActiveUserSessionARemote();
+            return _processRunner.IsInMultipleSessionMode() || _processRunner.IsActiveUserSessionARemote();
         }
 
         private void PerformGetMonitor()

@@ -5,7 +5,7 @@ namespace Sellatix.SharingExtension {
         /// <summary>
         /// Assigned in OnStart and read in OnStop, so stopping relies on a prior start.
         /// </summary>
-        SharingServer wss;
+        SharingServer sharingServer;
 
         public SharingService() {
             Logger.Debug("SharingService", "Instanciation");
@@ -20,8 +20,8 @@ namespace Sellatix.SharingExtension {
             Logger.Info("SharingService", "Starting...");
             // A fresh server and connection are built on every start, so each start after a stop
             // gets new instances.
-            wss = new SharingServer(new SellatixWebConnectionWSS());
-            wss.StartServer();
+            sharingServer = new SharingServer(new SellatixWebConnectionWSS());
+            sharingServer.StartServer();
             // Logged only once StartServer returns without throwing.
             Logger.Info("SharingService", "Started");
         }
@@ -31,7 +31,7 @@ namespace Sellatix.SharingExtension {
         /// </summary>
         protected override void OnStop() {
             Logger.Info("SharingService", "Stopping...");
-            wss.StopServer();
+            sharingServer.StopServer();
             Logger.Info("SharingService", "Stopped");
         }
     }

@@ -20,11 +20,11 @@ namespace SharingRunner
             CultureInfo culture = new CultureInfo(language);
            
             string localizedStopSharing = global::SharingRunner.Properties.Resources.ResourceManager.GetString("StopSharing", culture);
-            MenuItem mnuTtemStop = new MenuItem(localizedStopSharing, new System.EventHandler(Exit));
+            MenuItem mnuItemStop = new MenuItem(localizedStopSharing, new System.EventHandler(Exit));
 
             notifyIcon = new NotifyIcon();
             notifyIcon.Icon = global::SharingRunner.Properties.Resources.favicon;
-            notifyIcon.ContextMenu = new ContextMenu(new MenuItem[] { mnuTtemStop });
+            notifyIcon.ContextMenu = new ContextMenu(new MenuItem[] { mnuItemStop });
             // Clicking the icon shows the ongoing-sharing balloon again.
             notifyIcon.Click += ShowBalloon;    
             notifyIcon.Visible = true;
