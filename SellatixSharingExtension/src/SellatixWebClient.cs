@@ -26,7 +26,7 @@ namespace Sellatix.SharingExtension
 
         public String getId()
         {
-            return _clientId.ToString();
+            return _clientId;
         }
 
         public Boolean HasToDisplayAuthorizationPopup { get { return _hasToDisplayAuthorizationPopup; }  set{ _hasToDisplayAuthorizationPopup = value; } }
@@ -59,8 +59,7 @@ namespace Sellatix.SharingExtension
 
         public void GenerateAuthorizationToken() {
             Logger.Info("SellatixWebClient", "GenerateAuthorizationToken");
-            Guid guid = Guid.NewGuid();
-            _authorizationToken = guid.ToString();
+            _authorizationToken = Guid.NewGuid().ToString();
         }
 
         public void SendAuthorizationToken() {
@@ -78,8 +77,7 @@ namespace Sellatix.SharingExtension
         
         public void SendVersion()
         {
-            var assembly_version = System.Reflection.Assembly.GetEntryAssembly().GetName().Version;
-            SendJsonMessage("version", assembly_version.ToString() );
+            SendJsonMessage("version", Assembly.GetEntryAssembly().GetName().Version.ToString());
         }
 
         public Boolean IsAuthorisationTokenValid(String authorisationToken) {

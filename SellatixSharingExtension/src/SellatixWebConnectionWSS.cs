@@ -296,7 +296,7 @@ namespace Sellatix.SharingExtension
             // test permission to access File pfx
             try
             {
-                FileSecurity fs = File.GetAccessControl(certificatefile, AccessControlSections.Access);
+                File.GetAccessControl(certificatefile, AccessControlSections.Access);
                 Logger.Info("SellatixWebConnection", "PFX certificate file may be read");
             }
             catch (Exception ex)
@@ -385,7 +385,7 @@ namespace Sellatix.SharingExtension
             }
             JObject json = JObject.Parse(message);
 
-            string method = (string)json.Value<string>("method");
+            string method = json.Value<string>("method");
 
             if (method.Equals("getMonitors"))
             {
@@ -419,7 +419,7 @@ namespace Sellatix.SharingExtension
                 }
             }
             else if (method.Equals("sendVersion")) {
-                otcwebClient.applicationVersion = (string)json.Value<string>("version");
+                otcwebClient.applicationVersion = json.Value<string>("version");
             } 
         }
 
@@ -474,11 +474,11 @@ namespace Sellatix.SharingExtension
         {
             Logger.Info("SellatixWebConnection", "NOTIFY Start sharing");
             if(StartSharingRequestEvent!=null) {
-                string mediaUrl = (string)json.Value<string>("mediaUrl");
-                string desktopId = (string)json.Value<string>("desktopId");
-                string desktopName = (string)json.Value<string>("desktopName");
-                string authorizationToken = (string)json.Value<string>("authorizationToken");
-                string language = (string)json.Value<string>("language");
+                string mediaUrl = json.Value<string>("mediaUrl");
+                string desktopId = json.Value<string>("desktopId");
+                string desktopName = json.Value<string>("desktopName");
+                string authorizationToken = json.Value<string>("authorizationToken");
+                string language = json.Value<string>("language");
                 StartSharingRequestEvent(otcwebClient, language,mediaUrl, desktopId, desktopName, authorizationToken);
             }
         }
@@ -495,9 +495,9 @@ namespace Sellatix.SharingExtension
             Logger.Info("SellatixWebConnection", "NOTIFY Ask Desktop Sharing Authorization");
              if (AskDesktopSharingAuthorizationRequestEvent != null)
             {
-                string desktopId = (string)json.Value<string>("desktopId");
-                string desktopName = (string)json.Value<string>("desktopName");;
-                string language = (string)json.Value<string>("language");
+                string desktopId = json.Value<string>("desktopId");
+                string desktopName = json.Value<string>("desktopName");
+                string language = json.Value<string>("language");
                 AskDesktopSharingAuthorizationRequestEvent(otcwebClient,language, desktopId, desktopName);
             }
        }

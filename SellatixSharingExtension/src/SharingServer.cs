@@ -334,7 +334,7 @@ namespace Sellatix.SharingExtension
             _sellatixWebConnection.SendSharingForbiddenStateToAllOtcwebClientConnected(isSharingForbidden());
 
             // If the disconnected client is the one currently sharing, stop the sharing
-            if ((object)disconnectedClient == (object)_sellatixWebConnection.GetSharingOtcwebClient())
+            if (disconnectedClient == _sellatixWebConnection.GetSharingOtcwebClient())
             {
                 PerformStopSharing();
                 ForceCancelAuthorizationSharingProcessAndWaitForExit();

@@ -29,9 +29,9 @@ namespace SharingRunner
             notifyIcon.Click += ShowBalloon;    
             notifyIcon.Visible = true;
 
-            notifyIcon.Text = global::SharingRunner.Properties.Resources.ResourceManager.GetString("OngoingDesktopSharing", culture);;
-            notifyIcon.BalloonTipTitle = global::SharingRunner.Properties.Resources.ResourceManager.GetString("ProductName", culture); ;
-            notifyIcon.BalloonTipText = global::SharingRunner.Properties.Resources.ResourceManager.GetString("OngoingDesktopSharing", culture); ;
+            notifyIcon.Text = global::SharingRunner.Properties.Resources.ResourceManager.GetString("OngoingDesktopSharing", culture);
+            notifyIcon.BalloonTipTitle = global::SharingRunner.Properties.Resources.ResourceManager.GetString("ProductName", culture);
+            notifyIcon.BalloonTipText = global::SharingRunner.Properties.Resources.ResourceManager.GetString("OngoingDesktopSharing", culture);
             notifyIcon.BalloonTipIcon = ToolTipIcon.Info;
             notifyIcon.ShowBalloonTip(0);
        
